@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -98,7 +99,7 @@ namespace CopyFenbenoFiles
         {
             try
             {
-                var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://listener-4.logz.io:8071/?token=<LOGZIO_TOKEN>");
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["MonitorUrl"]);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "text/plain";
                 using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
@@ -119,15 +120,15 @@ namespace CopyFenbenoFiles
         }
 
         /// <summary>
-        /// Falls back to "n/a" when the key or value is missing, because a missing key makes
-        /// OpenSubKey return null and the exception is caught.
+        /// Falls back to "n/a" when the key or value is missing: a missing key makes OpenSubKey
+        /// return null and the exception is caught, and a missing value returns GetValue's default.
         /// </summary>
         private static string getFenbenoID()
         {
             string uid = "n/a";
             try
             {
-                uid = (string)Registry.LocalMachine.OpenSubKey($@"Software\Fenbeno\Prism").GetValue("fenbenouid");
+                uid = (string)Registry.LocalMachine.OpenSubKey($@"Software\Fenbeno\Prism").GetValue("fenbenouid", uid);
             }
             catch (Exception ex) { }
             return uid;
