@@ -127,7 +127,7 @@ public class ProgramTests
         var (output, _) = Run();
 
         var order = new[] { "Update completed successfully!", "Fenbeno.WebExpress: Stopped", "Fenbeno.WebExpress: Running",
-            "iisreset: Internet services successfully restarted", "Press any key to continue.." }.Select(line => output.IndexOf(line));
+            "iisreset: Internet services successfully restarted", "Press any key to continue.." }.Select(line => output.IndexOf(line)).ToArray();
         Assert.DoesNotContain(-1, order);
         Assert.Equal(order.Order(), order);
         Assert.Equal("Running", File.ReadAllText(Path.Combine(programFiles, "Fenbeno.WebExpress.service")));
