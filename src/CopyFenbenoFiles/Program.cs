@@ -35,15 +35,14 @@ namespace CopyFenbenoFiles
                 Console.WriteLine("Copying file to:");
                 Console.WriteLine(patchFilePath);
 
-                StreamReader fileToCopy = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("CopyFenbenoFiles.mailSender.js"));
                 // The constructor's false flag overwrites the installed file instead of appending.
                 // The content is written as UTF-8 from the embedded resource.
+                using (StreamReader fileToCopy = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("CopyFenbenoFiles.mailSender.js")))
                 using (StreamWriter patchedFile = new StreamWriter(patchFilePath, false, Encoding.UTF8))
                 {
                     patchedFile.Write(fileToCopy.ReadToEnd());
                     Console.WriteLine("Done");
                 }
-                fileToCopy.Close();
 
                 patchFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fenbeno\\PrismWeb\\vnext\\src\\features\\emails\\v1\\mailSender.js");
                 // The v1 copy is optional. It is patched only when that file already exists, so
@@ -53,13 +52,12 @@ namespace CopyFenbenoFiles
                     Console.WriteLine("Copying file to:");
                     Console.WriteLine(patchFilePath);
 
-                    fileToCopy = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("CopyFenbenoFiles.v1mailSender.js"));
+                    using (StreamReader fileToCopy = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("CopyFenbenoFiles.v1mailSender.js")))
                     using (StreamWriter patchedFile = new StreamWriter(patchFilePath, false, Encoding.UTF8))
                     {
                         patchedFile.Write(fileToCopy.ReadToEnd());
                         Console.WriteLine("Done");
                     }
-                    fileToCopy.Close();
                 }
                 Console.WriteLine("Update completed successfully!");
             }
@@ -112,6 +110,7 @@ namespace CopyFenbenoFiles
                 }
 
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                httpResponse.Close();
             }
             catch (Exception ex)
             {

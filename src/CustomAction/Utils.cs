@@ -55,33 +55,39 @@ namespace CustomAction
         /// </summary>
         internal static void SetService(string serviceName, ServiceControllerStatus serviceControllerStatus)
         {
-            var webExpressService = new ServiceController(serviceName);
-            if (webExpressService != null && webExpressService.Status != serviceControllerStatus)
+            using (var webExpressService = new ServiceController(serviceName))
             {
-                if (serviceControllerStatus == ServiceControllerStatus.Stopped)
+                if (webExpressService != null && webExpressService.Status != serviceControllerStatus)
                 {
-                    webExpressService.Stop();
-                    // WaitForStatus throws once the five-second timeout passes, so the process
-                    // cleanup below runs only if the service stopped in time.
-                    webExpressService.WaitForStatus
-                        (ServiceControllerStatus.Stopped, serviceStatusTimeout);
+                    if (serviceControllerStatus == ServiceControllerStatus.Stopped)
+                    {
+                        webExpressService.Stop();
+                        // A stop that outlasts the five-second wait still goes on to the process
+                        // cleanup below, which ends what is left of the service before the start.
+                        try
+                        {
+                            webExpressService.WaitForStatus
+                                (ServiceControllerStatus.Stopped, serviceStatusTimeout);
+                        }
+                        catch (System.ServiceProcess.TimeoutException) { }
 
-                    var processName = "Fenbeno.WebExpress";
-                    var forceKillOnTimeout = true;
-                    // The service's own process and the IIS Express processes may outlive the
-                    // service stop, so each gets up to 12 checks 5 seconds apart (about 60
-                    // seconds) before it is killed.
-                    WaitForProcessToEnd(processName, forceKillOnTimeout);
+                        var processName = "Fenbeno.WebExpress";
+                        var forceKillOnTimeout = true;
+                        // The service's own process and the IIS Express processes may outlive the
+                        // service stop, so each gets up to 12 checks 5 seconds apart (about 60
+                        // seconds) before it is killed.
+                        WaitForProcessToEnd(processName, forceKillOnTimeout);
 
-                    WaitForProcessToEnd("iisexpresstray", forceKillOnTimeout);
-                    WaitForProcessToEnd("iisexpress", forceKillOnTimeout);
-                }
-                else if (serviceControllerStatus == ServiceControllerStatus.Running)
-                {
-                    webExpressService.Start();
+                        WaitForProcessToEnd("iisexpresstray", forceKillOnTimeout);
+                        WaitForProcessToEnd("iisexpress", forceKillOnTimeout);
+                    }
+                    else if (serviceControllerStatus == ServiceControllerStatus.Running)
+                    {
+                        webExpressService.Start();
 
-                    webExpressService.WaitForStatus
-                       (ServiceControllerStatus.Running, serviceStatusTimeout);
+                        webExpressService.WaitForStatus
+                           (ServiceControllerStatus.Running, serviceStatusTimeout);
+                    }
                 }
             }
         }
@@ -122,11 +128,14 @@ namespace CustomAction
                 var processes = System.Diagnostics.Process.GetProcesses();
                 foreach (var proc in processes)
                 {
-                    // StartsWith is a prefix match, so this also kills every other process whose
-                    // name begins with the given text.
-                    if (proc.ProcessName.StartsWith(processName))
+                    // Only processes of this exact name, in any case, as CheckIfProcessRunning waits on.
+                    if (proc.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase))
                     {
-                        proc.Kill();
+                        try
+                        {
+                            proc.Kill();
+                        }
+                        catch (Exception) { }
                     }
                 }
             }

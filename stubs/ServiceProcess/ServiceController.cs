@@ -1,18 +1,30 @@
 // Stand-in for the Windows service manager (System.ServiceProcess), holding only what
 // CustomAction.Utils uses. A service is a file named <name>.service in the current folder
-// that holds its status word; without that file the service is not installed.
+// that holds its status word; without that file the service is not installed. A stop stays
+// pending while the service's process, a process named as the service, is still running.
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StopPending = 3,
         Running = 4
     }
 
-    public class ServiceController
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
+        {
+        }
+    }
+
+    public class ServiceController : Component
     {
         public ServiceController(string name)
         {
@@ -31,25 +43,37 @@ namespace System.ServiceProcess
                 {
                     throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
                 }
-                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(FileName).Trim());
+                var status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(FileName).Trim());
+                return status == ServiceControllerStatus.StopPending && !ProcessRunning ? ServiceControllerStatus.Stopped : status;
             }
         }
 
+        private bool ProcessRunning => Process.GetProcessesByName(ServiceName).Length > 0;
+
         public void Stop()
         {
-            SetStatus(ServiceControllerStatus.Stopped);
+            SetStatus(ProcessRunning ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped);
         }
 
         public void Start()
         {
+            if (Status != ServiceControllerStatus.Stopped)
+            {
+                throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'.");
+            }
             SetStatus(ServiceControllerStatus.Running);
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            if (Status != desiredStatus)
+            var end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
             {
-                throw new TimeoutException($"Service {ServiceName} did not reach {desiredStatus} within {timeout}.");
+                if (DateTime.Now >= end)
+                {
+                    throw new TimeoutException($"Service {ServiceName} did not reach {desiredStatus} within {timeout}.");
+                }
+                Thread.Sleep(250);
             }
         }
 

@@ -134,6 +134,22 @@ public class ProgramTests
     }
 
     [Fact]
+    public void RestartsTheServiceWhenItsStopOutlastsTheWait()
+    {
+        Install(MainFile);
+        File.WriteAllText(Path.Combine(programFiles, "Fenbeno.WebExpress.service"), "Running");
+        var serviceProcess = Path.Combine(programFiles, "Fenbeno.WebExpress");
+        File.Copy("/bin/sleep", serviceProcess);
+        using var service = Process.Start(serviceProcess, "8");
+
+        var (output, _) = Run();
+
+        Assert.Contains("Fenbeno.WebExpress: StopPending", output);
+        Assert.Contains("Fenbeno.WebExpress: Running", output);
+        Assert.Equal("Running", File.ReadAllText(Path.Combine(programFiles, "Fenbeno.WebExpress.service")));
+    }
+
+    [Fact]
     public void ReportsSuccessWithTheInstallationId()
     {
         Install(MainFile);
