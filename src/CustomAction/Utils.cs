@@ -8,7 +8,7 @@ namespace CustomAction
 {
     internal class Utils
     {
-        private const int INVALID_PORT = -1;
+        private const int NO_TIMEOUT = -1;
         internal static void StartCmdProcess(string file, string args, int timeOut)
         {
             StartCmdProcess(file, args, false, timeOut);
@@ -22,7 +22,7 @@ namespace CustomAction
         /// waits at most that many milliseconds even when wait is false; otherwise it blocks until
         /// exit only when wait is true.
         /// </summary>
-        internal static void StartCmdProcess(string file, string args, bool wait, int timeOut = INVALID_PORT)
+        internal static void StartCmdProcess(string file, string args, bool wait, int timeOut = NO_TIMEOUT)
         {
             ProcessStartInfo info = new ProcessStartInfo(file);
             info.UseShellExecute = false;
@@ -36,7 +36,7 @@ namespace CustomAction
 
             // The sentinel -1 doubles as "no timeout" here, so a caller cannot pass -1 to mean an
             // infinite wait.
-            if (timeOut != INVALID_PORT)
+            if (timeOut != NO_TIMEOUT)
             {
                 proc.WaitForExit(timeOut);
             }
