@@ -31,8 +31,7 @@ namespace CustomAction
             info.RedirectStandardError = false;
             info.CreateNoWindow = true;
             info.Arguments = args;
-            var proc = new Process();
-            proc = Process.Start(info);
+            var proc = Process.Start(info);
 
             // The sentinel -1 doubles as "no timeout" here, so a caller cannot pass -1 to mean an
             // infinite wait.
@@ -102,10 +101,8 @@ namespace CustomAction
         /// </summary>
         internal static void WaitForProcessToEnd(string processName, bool forceKillOnTimeout)
         {
-            var vals = new int[] { 12, 5000 };
-
-            var tries = vals[0];
-            var milisecondsDelay = vals[1];
+            var tries = 12;
+            var milisecondsDelay = 5000;
             for (int i = 0; i < tries; i++)
             {
                 if (!CheckIfProcessRunning(processName))
