@@ -127,7 +127,7 @@ namespace CopyFenbenoFiles
             string uid = "n/a";
             try
             {
-                uid = (string)Registry.LocalMachine.OpenSubKey($@"Software\Fenbeno\Prism").GetValue("fenbenouid", uid);
+                uid = (string)Registry.LocalMachine.OpenSubKey(@"Software\Fenbeno\Prism").GetValue("fenbenouid", uid);
             }
             catch (Exception ex) { }
             return uid;
